@@ -41,7 +41,7 @@ try
 }
 catch (WelmeVikApiException e)
 {
-    Console.Error.WriteLine($"API error {(int)e.StatusCode!}: {e.Message} (retry after: {e.RetryAfter?.ToString() ?? "none"}) [limit {e.DailyLimit}, remaining {e.Remaining}]");
+    Console.Error.WriteLine($"API error {(int?)e.StatusCode}: {e.Message} (retry after: {e.RetryAfter?.ToString() ?? "none"}) [limit {e.DailyLimit}, remaining {e.Remaining}]");
     return 1;
 }
 catch (Exception e) when (e is ArgumentException or InvalidOperationException)

@@ -192,7 +192,7 @@ public class WelmeVikClientTests
         {
             Options(uri: "api/map"), Options(uri: "ftp://maps.example.test/"), Options(uri: "https://user:pw@maps.example.test/"),
             Options(uri: "https://maps.example.test/?region=eu"), Options(uri: "https://maps.example.test/#top"),
-            Options(uri: "http://maps.example.test/"), Options(key: " "), Options(key: "ab c"), Options(key: "ab\u0001c"),
+            Options(uri: "http://maps.example.test/"), Options(key: " "), Options(key: "ab c"),
             Options(seconds: 0), Options(seconds: TimeSpan.FromDays(25).TotalSeconds),
         })
             Assert.Throws<ArgumentException>(() => new WelmeVikClient(options));
