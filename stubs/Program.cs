@@ -32,7 +32,8 @@ app.Use(async (context, next) =>
         if (allowed) used[key.Key] = (today, ++count);
     }
     context.Response.Headers["X-RateLimit-Limit"] = key.DailyLimit.ToString(CultureInfo.InvariantCulture);
-    context.Response.Headers["X-RateLimit-Remaining"] = (key.DailyLimit - count).ToString(CultureInfo.InvariantCulture);
+    var remaining = key.DailyLimit - count;
+    context.Response.Headers["X-RateLimit-Remaining"] = remaining.ToString(CultureInfo.InvariantCulture);
     if (!allowed)
     {
         var wait = Math.Ceiling((now.Date.AddDays(1) - now).TotalSeconds);
@@ -41,7 +42,7 @@ app.Use(async (context, next) =>
         return;
     }
     context.Items["key"] = key;
-    context.Items["remaining"] = key.DailyLimit - count;
+    context.Items["remaining"] = remaining;
     await next(context);
 });
 
