@@ -9,7 +9,6 @@
  */
 using System.Globalization;
 using System.Net.Http.Json;
-using System.Text;
 using System.Text.Json;
 
 namespace WelmeVik;
