@@ -362,9 +362,9 @@ public sealed class WelmeVikClient : IDisposable
                 if (problem.ValueKind == JsonValueKind.Object && problem.TryGetProperty("detail", out var detail)
                     && detail.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(detail.GetString()))
                     message = detail.GetString()!;
-                else if (problem.ValueKind == JsonValueKind.Object && problem.TryGetProperty("message", out var provider)
-                    && provider.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(provider.GetString()))
-                    message = provider.GetString()!;
+                else if (problem.ValueKind == JsonValueKind.Object && problem.TryGetProperty("message", out var providerMessage)
+                    && providerMessage.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(providerMessage.GetString()))
+                    message = providerMessage.GetString()!;
                 else if (problem.ValueKind == JsonValueKind.Object && problem.TryGetProperty("title", out var title)
                     && title.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(title.GetString()))
                     message = title.GetString()!;
